@@ -46,7 +46,7 @@ namespace TheDrill
             // Must run before any NetworkObject exists.
             InitializeNetcodePatcherRpcs();
 
-            DrillItems.CreateAndRegister();
+            Items.DrillItems.CreateAndRegister();
             Networking.DrillNetworkHandler.CreatePrefab();
 
             _harmony = new Harmony("DalvaTro.TheDrill");

@@ -312,7 +312,7 @@ public class DrillRig : MonoBehaviour
         DrillNetworkHandler? handler = DrillNetworkHandler.Instance;
         // Only the server spawns; clients, a missing handler, a chip that is no longer at the hull
         // or an unregistered note item end the routine silently.
-        if (handler == null || !handler.IsServer || handler.ChipState != ChipState.AtHull || DrillItems.NoteItem == null)
+        if (handler == null || !handler.IsServer || handler.ChipState != ChipOrder.Available || DrillItems.NoteItem == null)
         {
             yield break;
         }
@@ -793,7 +793,7 @@ public class DrillRig : MonoBehaviour
         // without a phase change.
         switch (handler.Phase)
         {
-            case DrillPhase.Missing:
+            case DrillPhase.Dormant:
             {
                 _startTrigger.interactable = false;
                 // Lists display names of required slots that are still empty, e.g. "Start

@@ -371,7 +371,7 @@ namespace TheDrill.Effects
         // ---- public effect primitives ----------------------------------------
 
         // Spark burst. `strength` 0 is a faint plink, 1 is a full shower. Shadows off.
-        public static void Sparks(Vector3 position, Vector3 direction, float strength)
+        public static void Sparks(Vector3 position, Vector3 direction, float strength = 1f)
         {
             // Needs both the master effects switch and the particle switch on, plus a loaded
             // prefab; otherwise nothing is spawned.
@@ -726,7 +726,7 @@ namespace TheDrill.Effects
 
             if (!_slotGlows.ContainsKey(id))
             {
-                FxLight glow = FxLight.Create(anchor, Vector3.forward * 0.35f,
+                FxLight glow = FxLight.Create(anchor, Vector3.forward * 0.35f, null,
                     intensity: 0.30f, range: 0.6f);
                 if (glow != null)
                 {
@@ -1076,13 +1076,13 @@ namespace TheDrill.Effects
             if (!_batterySequenceRunning && _lampRed != null)
             {
                 // Red blinks at 0.8 Hz when power is shown without a battery, yellow lights only
-                // while Inserting with a battery in, and green blinks in Armed but stays steady in
+                // while Dormant with a battery in, and green blinks in Armed but stays steady in
                 // later phases.
                 bool batteryIn = handler.IsSlotFilled(DrillSlotId.Battery);
                 bool powered = _displayPower > 0.01f;
                 _lampRed.Set(!batteryIn && powered ? LampRed * 0.6f : Color.black);
                 _lampRed.BlinkHz = !batteryIn && powered ? 0.8f : 0f;
-                _lampYellow.Set(batteryIn && phase == DrillPhase.Inserting
+                _lampYellow.Set(batteryIn && phase == DrillPhase.Dormant
                     ? LampYellow * 0.8f : Color.black);
                 _lampGreen.Set(phase >= DrillPhase.Armed ? LampGreen : Color.black);
                 _lampGreen.BlinkHz = phase == DrillPhase.Armed ? 1.2f : 0f;

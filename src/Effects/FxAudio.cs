@@ -17,7 +17,7 @@ internal sealed class FxAudio {
     /// <summary>
     /// size must be at least 1, or the first Play indexes an empty array.
     /// </summary>
-    public FxAudio(Transform parent, int size) {
+    public FxAudio(Transform parent, int size = 4) {
         _pool = new AudioSource[size];
         for (int i = 0; i < size; i++) {
             var go = new GameObject("TheDrill_Sfx" + i);

@@ -22,7 +22,7 @@ internal sealed class FxLight : MonoBehaviour {
     private float _base, _current;
 
     public static FxLight Create(Transform parent, Vector3 localPos, Color? color,
-        float intensityScale, float rangeScale) {
+        float intensity, float range) {
         // Returns null when there is no prefab or lights are turned off in config, so callers must
         // check the result.
         if (FxAssets.GlowLightPrefab == null || !Plugin.Cfg.EffectLights.Value) return null;
@@ -41,11 +41,11 @@ internal sealed class FxLight : MonoBehaviour {
             fx._hd.EnableShadows(false);
             // Base is the prefab's intensity times the scale; the HDRP data component holds the
             // intensity when present, the plain Light otherwise.
-            fx._base = fx._hd.intensity * intensityScale;
-            fx._hd.range *= rangeScale;
+            fx._base = fx._hd.intensity * intensity;
+            fx._hd.range *= range;
         } else {
-            fx._base = fx._light.intensity * intensityScale;
-            fx._light.range *= rangeScale;
+            fx._base = fx._light.intensity * intensity;
+            fx._light.range *= range;
         }
         if (color != null) fx._light.color = color.Value;
         fx.Apply(0f);                 // start dark

@@ -287,6 +287,17 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         StateChanged?.Invoke();
     }
 
+    private void OnSlotListChanged(NetworkListEvent<int> change)
+    {
+        if (change.Type == NetworkListEventType.Value && change.Index < TheDrill.Drill.DrillSlotDefinitions.Count)
+        {
+            if (change.PreviousValue != 0) SlotEmptied?.Invoke((DrillSlotId)change.Index, change.PreviousValue);
+            if (change.Value != 0) SlotFilled?.Invoke((DrillSlotId)change.Index);
+        }
+
+        StateChanged?.Invoke();
+    }
+
     public int GetSlotItemHash(DrillSlotId id)
     {
         return Get(SlotItems, id);

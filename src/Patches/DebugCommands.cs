@@ -107,7 +107,7 @@ namespace TheDrill.Patches
             PlayerControllerB local = GameNetworkManager.Instance.localPlayerController;
             // Drops the item 1.2 m in front of the local player and 0.5 m up.
             Vector3 drop = local.transform.position + local.transform.forward * 1.2f + Vector3.up * 0.5f;
-            var spawned = handler.ServerSpawnItem(item, drop, DrillItems.RollValue(item));
+            var spawned = handler.ServerSpawnItem(item, drop, DrillItems.RollValue(item), 0);
             Tip("TheDrill", (spawned != null ? "Spawned " : "Could not spawn ") + item.itemName);
         }
 

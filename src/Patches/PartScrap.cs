@@ -116,7 +116,7 @@ internal static class PartScrap
 		}
 
 		int rolled = DrillItems.RollValue(item);
-		NetworkObject spawned = handler.ServerSpawnItem(item, position.Value, rolled, 0, placeInSpecialSpawns: true);
+		NetworkObject spawned = handler.ServerSpawnItem(item, position.Value, rolled, 0, levelScrap: true);
 		// A failed spawn adds nothing to the arrays or the occupied list.
 		if (spawned == null) return;
 
