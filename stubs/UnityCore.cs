@@ -355,7 +355,7 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (var t in go.transform.Walk().Reverse().ToList())
-                    foreach (var c in t.gameObject.components.ToList()) Destroy(c);
+                    foreach (var c in t.gameObject.components.ToList()) if (c is not Transform) Destroy(c);
                 go.transform.Detach();
                 foreach (var t in go.transform.Walk()) t.gameObject.destroyed = true;
                 return;

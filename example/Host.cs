@@ -1,0 +1,111 @@
+// Host example: does the part of BepInEx and the game that loads TheDrill, over the stand-ins in
+// stubs/. It creates Plugin as BepInEx would, builds the game objects the plug-in reads, loads a
+// Company scene holding the GiantDrill, then hands each typed line to the game's own entry.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GameNetcodeStuff;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+BepInEx.Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "config");
+HUDManager.TipShown += (header, body) => Console.WriteLine($"[tip] {header}: {body}");
+Terminal.NodeLoaded += node => Console.WriteLine("[terminal] " + node.displayText.Trim());
+
+new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+new GameObject("BepInEx").AddComponent<TheDrill.Plugin>();
+
+GameObject systems = new GameObject("Systems");
+systems.AddComponent<GameNetworkManager>();
+systems.AddComponent<TimeOfDay>();
+RoundManager round = systems.AddComponent<RoundManager>();
+round.spawnedScrapContainer = new GameObject("Scrap").transform;
+HUDManager hud = systems.AddComponent<HUDManager>();
+hud.chatTextField = systems.AddComponent<TMP_InputField>();
+hud.controlTipLines = [.. Enumerable.Range(0, 4).Select(i => new GameObject("Tip" + i).AddComponent<TextMeshProUGUI>())];
+Terminal terminal = systems.AddComponent<Terminal>();
+terminal.screenText = new GameObject("Screen").AddComponent<TMP_InputField>();
+terminal.groupCredits = 200;
+ItemDropship dropship = new GameObject("Dropship").AddComponent<ItemDropship>();
+dropship.itemSpawnPositions = [new GameObject("DropPoint").transform];
+ItemCharger charger = new GameObject("Charger").AddComponent<ItemCharger>();
+charger.triggerScript = charger.gameObject.AddComponent<InteractTrigger>();
+
+PlayerControllerB player = new GameObject("Player").AddComponent<PlayerControllerB>();
+player.thisController = player.gameObject.AddComponent<CharacterController>();
+player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
+player.gameplayCamera.transform.SetParent(player.transform, false);
+player.localItemHolder = player.serverItemHolder = player.transform;
+GameNetworkManager.Instance.localPlayerController = player;
+
+GameObject ship = new GameObject("StartOfRound");
+ship.SetActive(false);
+StartOfRound start = ship.AddComponent<StartOfRound>();
+start.localPlayerController = player;
+start.allPlayerScripts = [player];
+start.propsContainer = new GameObject("Props").transform;
+ship.SetActive(true);
+foreach (NetworkObject no in UnityEngine.Object.FindObjectsOfType<NetworkObject>()) if (!no.IsSpawned) no.Spawn();
+
+Engine.LoadScene("CompanyBuilding", () =>
+{
+    GameObject drill = new GameObject("GiantDrill");
+    GameObject body = Child(drill, "DrillMainBody");
+    Child(body, "DrillHeadSpinner");
+    Child(body, "BackTrunkContainer");
+    Child(drill, "PullCord");
+    GameObject bone = Child(Child(drill, "PullCordArmature"), "Bone");
+    Child(bone, "Bone.001");
+    Child(drill, "SteelBolt");
+    Child(drill, "PumpCord").AddComponent<MeshRenderer>();
+    Child(drill, "PumpCordBroken").AddComponent<MeshRenderer>();
+    new GameObject("DrillWallMark").transform.position = new Vector3(0f, 0f, 30f);
+    new GameObject("DrillPlatformLights");
+});
+Engine.Run(0.5f);
+
+for (string line; (line = Console.ReadLine()) != null;)
+{
+    string[] words = line.Trim().Split(' ', 2);
+    string rest = words.Length > 1 ? words[1] : "";
+    Console.WriteLine("> " + line);
+    switch (words[0])
+    {
+        case "": continue;
+        case "pickup":
+            GrabbableObject item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
+                .FirstOrDefault(g => !g.isHeld && string.Equals(g.itemProperties.itemName, rest, StringComparison.OrdinalIgnoreCase));
+            if (item == null) { Console.WriteLine("no loose " + rest); break; }
+            player.currentlyGrabbingObject = item;
+            player.StartCoroutine(player.GrabObject());
+            break;
+        case "interact":
+            InteractTrigger trigger = UnityEngine.Object.FindObjectsOfType<InteractTrigger>().FirstOrDefault(t => t.name == rest || t.name.EndsWith("_" + rest));
+            if (trigger == null) { Console.WriteLine("no trigger " + rest); break; }
+            if (trigger == charger.triggerScript) charger.ChargeItem(); else trigger.onInteract.Invoke(player);
+            break;
+        case "wait": Engine.Run(float.Parse(rest)); break;
+        case "terminal":
+            terminal.screenText.text += rest; terminal.textAdded = rest.Length;
+            terminal.OnSubmit();
+            break;
+        case "save": GameNetworkManager.Instance.SaveGame(); break;
+        case "fired": start.ResetShip(); break;
+        default:
+            hud.chatTextField.text = line.Trim();
+            typeof(HUDManager).GetMethod("SubmitChat_performed", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(hud, [new InputAction.CallbackContext { performed = true }]);
+            break;
+    }
+    Engine.Run(0.2f);
+}
+
+static GameObject Child(GameObject parent, string name)
+{
+    GameObject go = new GameObject(name);
+    go.transform.SetParent(parent.transform, false);
+    return go;
+}
