@@ -85,7 +85,11 @@ for (string line; (line = Console.ReadLine()) != null;)
         case "interact":
             InteractTrigger trigger = UnityEngine.Object.FindObjectsOfType<InteractTrigger>().FirstOrDefault(t => t.name == rest || t.name.EndsWith("_" + rest));
             if (trigger == null) { Console.WriteLine("no trigger " + rest); break; }
-            if (trigger == charger.triggerScript) charger.ChargeItem(); else trigger.onInteract.Invoke(player);
+            player.hoveringOverTrigger = trigger;
+            if (trigger == charger.triggerScript)
+                typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(player, [new InputAction.CallbackContext { performed = true }]);
+            else trigger.onInteract.Invoke(player);
             break;
         case "wait": Engine.Run(float.Parse(rest)); break;
         case "terminal":
