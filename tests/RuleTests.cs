@@ -38,4 +38,13 @@ public class RuleTests
         Assert.StartsWith("The delivery is full", AcquisitionRules.Reject(ChipOrder.Available, 500, 12, false));
         Assert.NotEqual(AcquisitionRules.Reject(ChipOrder.Available, 10, 0, false), AcquisitionRules.Reject(ChipOrder.Available, 500, 0, true));
     }
+
+    [Fact]
+    public void PartNamesMigrateOldNamesAndKeepTheRest()
+    {
+        Assert.Equal("Data Chip", PartNames.Migrate(" drill data chip "));
+        Assert.Equal(PartNames.NoteName, PartNames.Migrate("Scribbled Note"));
+        Assert.Equal(" Shovel ", PartNames.Migrate(" Shovel "));
+        Assert.Equal("type:LungProp, High-Voltage Battery,", PartNames.MigrateRules("type:LungProp, Drill Battery,"));
+    }
 }
