@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 BepInEx.Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "config");
+ES3.Folder = Path.Combine(BepInEx.Paths.ConfigPath, "saves");
 HUDManager.TipShown += (header, body) => Console.WriteLine($"[tip] {header}: {body}");
 Terminal.NodeLoaded += node => Console.WriteLine("[terminal] " + node.displayText.Trim());
 
@@ -47,12 +48,15 @@ StartOfRound start = ship.AddComponent<StartOfRound>();
 start.localPlayerController = player;
 start.allPlayerScripts = [player];
 start.propsContainer = new GameObject("Props").transform;
+start.shipHasLanded = true;
+start.allItemsList.itemsList.AddRange([GameItem<LungProp>("Apparatus"), GameItem<KeyItem>("Key")]);
 ship.SetActive(true);
 foreach (NetworkObject no in UnityEngine.Object.FindObjectsOfType<NetworkObject>()) if (!no.IsSpawned) no.Spawn();
 
 Engine.LoadScene("CompanyBuilding", () =>
 {
-    GameObject drill = new GameObject("GiantDrill");
+    GameObject level = new GameObject("Environment");
+    GameObject drill = Child(level, "GiantDrill");
     GameObject body = Child(drill, "DrillMainBody");
     Child(body, "DrillHeadSpinner");
     Child(body, "BackTrunkContainer");
@@ -62,7 +66,7 @@ Engine.LoadScene("CompanyBuilding", () =>
     Child(drill, "SteelBolt");
     Child(drill, "PumpCord").AddComponent<MeshRenderer>();
     Child(drill, "PumpCordBroken").AddComponent<MeshRenderer>();
-    new GameObject("DrillWallMark").transform.position = new Vector3(0f, 0f, 30f);
+    Child(level, "DrillWallMark").transform.position = new Vector3(0f, 0f, 30f);
     new GameObject("DrillPlatformLights");
 });
 Engine.Run(0.5f);
@@ -112,4 +116,14 @@ static GameObject Child(GameObject parent, string name)
     GameObject go = new GameObject(name);
     go.transform.SetParent(parent.transform, false);
     return go;
+}
+
+// One of the game's own items, as its item list holds it.
+static Item GameItem<T>(string name) where T : GrabbableObject
+{
+    Item item = ScriptableObject.CreateInstance<Item>();
+    item.itemName = name;
+    item.spawnPrefab = LethalLib.Modules.NetworkPrefabs.CreateNetworkPrefab(name);
+    item.spawnPrefab.AddComponent<T>().itemProperties = item;
+    return item;
 }

@@ -21,7 +21,7 @@ public class Item : ScriptableObject
     public bool twoHanded, twoHandedAnimation, canBeGrabbedBeforeGameStart, isScrap, itemSpawnsOnGround = true, canBeInspected,
         requiresBattery, automaticallySetUsingPower, saveItemVariable, isConductiveMetal, isDefensiveWeapon;
     public string grabAnim; public int minValue, maxValue, highestSalePercentage, creditsWorth;
-    public string[] toolTips; public Vector3 positionOffset, rotationOffset, restingRotation;
+    public string[] toolTips = Array.Empty<string>(); public Vector3 positionOffset, rotationOffset, restingRotation;
     public Mesh[] meshVariants; public Material[] materialVariants; public List<ItemGroup> spawnPositionTypes;
     public AudioClip grabSFX, dropSFX, pocketSFX, throwSFX;
 }
