@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using TheDrill.Items;
 using GameNetcodeStuff;
 using TheDrill.Drill;
 using TheDrill.Networking;
@@ -19,6 +21,7 @@ public class JobTests
     {
         if (_player != null) return;
         BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "thedrill-tests-" + Guid.NewGuid());
+        ES3.Folder = BepInEx.Paths.ConfigPath;
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
         new GameObject("BepInEx").AddComponent<Plugin>();
         GameObject systems = new GameObject("Systems");
@@ -26,6 +29,10 @@ public class JobTests
         systems.AddComponent<TimeOfDay>();
         systems.AddComponent<RoundManager>().spawnedScrapContainer = new GameObject("Scrap").transform;
         systems.AddComponent<HUDManager>();
+        systems.AddComponent<Terminal>().screenText = new GameObject("Screen").AddComponent<TMPro.TMP_InputField>();
+        new GameObject("Dropship").AddComponent<ItemDropship>().itemSpawnPositions = [new GameObject("DropPoint").transform];
+        ItemCharger charger = new GameObject("Charger").AddComponent<ItemCharger>();
+        charger.triggerScript = charger.gameObject.AddComponent<InteractTrigger>();
         _player = new GameObject("Player").AddComponent<PlayerControllerB>();
         _player.localItemHolder = _player.transform;
         GameNetworkManager.Instance.localPlayerController = _player;
@@ -56,10 +63,8 @@ public class JobTests
 
             Item chip = StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == "Data Chip");
             GrabbableObject held = handler.ServerSpawnItem(chip, Vector3.zero, 10, 0).GetComponent<GrabbableObject>();
-            _player.currentlyGrabbingObject = held;
-            _player.StartCoroutine(_player.GrabObject());
-            Engine.Run(0.2f);
-            DrillSlotInteract slot = UnityEngine.Object.FindObjectsOfType<DrillSlotInteract>().First(s => s.Def.Id == DrillSlotId.DataChip);
+            Grab(held);
+            DrillSlotInteract slot = Slot(DrillSlotId.DataChip);
             slot.Trigger.onInteract.Invoke(_player);
             Assert.True(handler.IsSlotFilled(DrillSlotId.DataChip));
 
@@ -67,6 +72,139 @@ public class JobTests
             slot.Trigger.onInteract.Invoke(_player);
             Engine.Run(0.2f);
             Assert.False(handler.IsSlotFilled(DrillSlotId.DataChip));
+        }
+    }
+
+    private static void Grab(GrabbableObject item)
+    {
+        _player.currentlyGrabbingObject = item;
+        _player.StartCoroutine(_player.GrabObject());
+        Engine.Run(0.2f);
+    }
+
+    private static DrillSlotInteract Slot(DrillSlotId id) => UnityEngine.Object.FindObjectsOfType<DrillSlotInteract>().First(s => s.Def.Id == id);
+
+    private static DrillNetworkHandler Filled()
+    {
+        DrillNetworkHandler handler = DrillNetworkHandler.Instance;
+        handler.ServerResetAll();
+        handler.ServerDebugFillAll();
+        Assert.Equal(DrillPhase.Armed, handler.Phase);
+        return handler;
+    }
+
+    [Fact]
+    public void PullingTheStartCordRunsTheArmedDrillToFinished()
+    {
+        lock (Gate)
+        {
+            Start();
+            DrillNetworkHandler handler = Filled();
+            Vector3 before = DrillRig.Current.Body.position;
+            UnityEngine.Object.FindObjectsOfType<InteractTrigger>().First(t => t.name == "TheDrill_StartCordTrigger").onInteract.Invoke(_player);
+            Assert.Equal(DrillPhase.SpinningUp, handler.Phase);
+            Engine.Run(handler.SpinUpSeconds + 1f);
+            Assert.Equal(DrillPhase.Drilling, handler.Phase);
+            Engine.Run(handler.TravelSeconds);
+            Assert.Equal(DrillPhase.Finished, handler.Phase);
+            Assert.NotEqual(before, DrillRig.Current.Body.position);
+            handler.ServerResetAll();
+        }
+    }
+
+    [Fact]
+    public void TheGameSaveKeepsTheDrillAndBeingFiredResetsIt()
+    {
+        lock (Gate)
+        {
+            Start();
+            DrillNetworkHandler handler = Filled();
+            GameNetworkManager.Instance.SaveGame();
+            handler.ServerResetAll();
+            DrillSaveData.LoadInto(handler);
+            Assert.Equal(DrillPhase.Armed, handler.Phase);
+            Assert.Equal(100, handler.GetSlotCharge(DrillSlotId.Battery));
+            StartOfRound.Instance.ResetShip();
+            Assert.Equal(DrillPhase.Dormant, handler.Phase);
+            Assert.False(handler.IsSlotFilled(DrillSlotId.Battery));
+        }
+    }
+
+    [Fact]
+    public void ChargerChargesTheHeldBatteryAndHurtsTheHolder()
+    {
+        lock (Gate)
+        {
+            Start();
+            DrillNetworkHandler handler = DrillNetworkHandler.Instance;
+            var battery = (DrillPartItem)handler.ServerSpawnItem(DrillItems.ByKey["Battery"], Vector3.zero, 10, 0).GetComponent<GrabbableObject>();
+            Grab(battery);
+            _player.hoveringOverTrigger = UnityEngine.Object.FindObjectOfType<ItemCharger>().triggerScript;
+            typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(_player, [new UnityEngine.InputSystem.InputAction.CallbackContext { performed = true }]);
+            Engine.Run(3f);
+            Assert.Equal(100, battery.Charge);
+            Assert.True(handler.ChargerHot);
+            Assert.InRange(_player.health, 1, 99);
+            Slot(DrillSlotId.Battery).Trigger.onInteract.Invoke(_player);
+            Assert.True(handler.IsSlotFilled(DrillSlotId.Battery));
+            handler.ServerResetAll();
+            _player.health = 100;
+        }
+    }
+
+    [Fact]
+    public void DataChipOrderAtTheTerminalIsChargedAndDelivered()
+    {
+        lock (Gate)
+        {
+            Start();
+            DrillNetworkHandler handler = DrillNetworkHandler.Instance;
+            Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+            StartOfRound.Instance.shipHasLanded = true;
+            void Type(string text)
+            {
+                terminal.screenText.text += text;
+                terminal.textAdded = text.Length;
+                terminal.OnSubmit();
+                Engine.Run(0.2f);
+            }
+
+            terminal.groupCredits = 100;
+            Type("buy datachip");
+            Type("confirm");
+            Assert.Equal(ChipOrder.Available, handler.ChipState);
+            terminal.groupCredits = 200;
+            Type("buy datachip");
+            Type("confirm");
+            Assert.Equal(ChipOrder.Queued, handler.ChipState);
+            Assert.Equal(80, terminal.groupCredits);
+            Engine.Run(30f);
+            Assert.Equal(ChipOrder.Delivered, handler.ChipState);
+            DrillPartItem chip = UnityEngine.Object.FindObjectsOfType<DrillPartItem>().Single(p => p.transform.parent == StartOfRound.Instance.propsContainer);
+            chip.NetworkObject.Despawn();
+            handler.ServerResetChipOrder();
+        }
+    }
+
+    [Fact]
+    public void RoundScrapGetsTheHydraulicLineOnceOnAHighRiskMoon()
+    {
+        lock (Gate)
+        {
+            Start();
+            RoundManager round = RoundManager.Instance;
+            round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+            round.currentLevel.riskLevel = "A";
+            round.insideAINodes = [new GameObject("Node")];
+            TimeOfDay.Instance.timesFulfilledQuota = 2;
+            round.waitForScrapToSpawnToSync([], []);
+            NetworkObject cable = Assert.Single(round.LastSync.Select(r => r.TryGet(out NetworkObject no) ? no : null));
+            Assert.Equal("Hydraulic Line", cable.GetComponent<GrabbableObject>().itemProperties.itemName);
+            round.waitForScrapToSpawnToSync([], []);
+            Assert.Empty(round.LastSync);
+            cable.Despawn();
+            TimeOfDay.Instance.timesFulfilledQuota = 0;
         }
     }
 
