@@ -47,4 +47,35 @@ public class RuleTests
         Assert.Equal(" Shovel ", PartNames.Migrate(" Shovel "));
         Assert.Equal("type:LungProp, High-Voltage Battery,", PartNames.MigrateRules("type:LungProp, Drill Battery,"));
     }
+
+    [Fact]
+    public void ClearancePushesOnlyAColumnInReach()
+    {
+        Assert.Equal(0.89f, DrillClearance.ForwardOverlap(0.5f, 0f, 1.8f, 5f, 0.4f, 0.05f), 3);
+        Assert.Equal(0f, DrillClearance.ForwardOverlap(0.5f, 0f, 1.8f, 5f, 0.4f, 0f));
+        Assert.Equal(0f, DrillClearance.ForwardOverlap(0.5f, 1.6f, 3f, 1f, 0.4f, 0.05f));
+        Assert.Equal(0f, DrillClearance.ForwardOverlap(0.5f, 0f, 1.8f, -0.1f, 0.4f, 0.05f));
+        Assert.Equal(0f, DrillClearance.ForwardOverlap(2.5f, 0f, 1.8f, 1f, 0.4f, 0.05f));
+        Assert.Equal(3.2f + 0.4f + 0.12f + 0.05f - 1f, DrillClearance.ForwardOverlap(2.2f, 0f, 1.8f, 1f, 0.4f, 0.05f), 3);
+        Assert.Equal(1.97f, DrillClearance.SideDistance(0.5f, 0.4f, 1), 3);
+        Assert.Equal(-2.97f, DrillClearance.SideDistance(0.5f, 0.4f, -1), 3);
+    }
+
+    [Fact]
+    public void TdmBlocksBecomeSubmeshesWithTheirMaterials()
+    {
+        TheDrill.Models.TdmLoader.TdmModel model = TheDrill.Models.TdmLoader.Load("battery.tdm");
+        Assert.Equal(["color:0.5,0.5,0.5", "TankLight"], model.MaterialNames);
+        Assert.Equal(6, model.Mesh.vertices.Length);
+        Assert.Equal([3, 4, 5], model.Mesh.GetTriangles(1));
+    }
+
+    [Fact]
+    public void ItemHashIgnoresCaseAndKeepsZeroForNoItem()
+    {
+        Assert.Equal(TheDrill.Networking.ItemLookup.Hash("Data Chip"), TheDrill.Networking.ItemLookup.Hash("DATA CHIP"));
+        Assert.NotEqual(TheDrill.Networking.ItemLookup.Hash("Data Chip"), TheDrill.Networking.ItemLookup.Hash("Key"));
+        Assert.Equal(0, TheDrill.Networking.ItemLookup.Hash(""));
+        Assert.Null(TheDrill.Networking.ItemLookup.Find(0));
+    }
 }
