@@ -28,7 +28,7 @@ public class JobTests
         systems.AddComponent<GameNetworkManager>();
         systems.AddComponent<TimeOfDay>();
         systems.AddComponent<RoundManager>().spawnedScrapContainer = new GameObject("Scrap").transform;
-        systems.AddComponent<HUDManager>();
+        systems.AddComponent<HUDManager>().chatTextField = systems.AddComponent<TMPro.TMP_InputField>();
         systems.AddComponent<Terminal>().screenText = new GameObject("Screen").AddComponent<TMPro.TMP_InputField>();
         new GameObject("Dropship").AddComponent<ItemDropship>().itemSpawnPositions = [new GameObject("DropPoint").transform];
         ItemCharger charger = new GameObject("Charger").AddComponent<ItemCharger>();
@@ -205,6 +205,35 @@ public class JobTests
             Assert.Empty(round.LastSync);
             cable.Despawn();
             TimeOfDay.Instance.timesFulfilledQuota = 0;
+        }
+    }
+
+    [Fact]
+    public void DrillChatCommandsAnswerAsTips()
+    {
+        lock (Gate)
+        {
+            Start();
+            var tips = new System.Collections.Generic.List<string>();
+            Action<string, string> seen = (header, body) => tips.Add(header + ": " + body);
+            HUDManager.TipShown += seen;
+            foreach (string line in new[] { "/drill bogus", "/drill give battery", "/drill give battery", "/drill fill", "/drill status", "/drill reset" })
+            {
+                HUDManager.Instance.chatTextField.text = line;
+                typeof(HUDManager).GetMethod("SubmitChat_performed", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(HUDManager.Instance, [new UnityEngine.InputSystem.InputAction.CallbackContext { performed = true }]);
+            }
+
+            HUDManager.TipShown -= seen;
+            Assert.StartsWith("TheDrill: Commands: status, fill", tips[0]);
+            Assert.Equal("TheDrill: Spawned High-Voltage Battery", tips[1]);
+            Assert.Equal("TheDrill: High-Voltage Battery already exists.", tips[2]);
+            Assert.Equal("TheDrill: Install any existing loose cable or battery by hand.", tips[3]);
+            Assert.StartsWith("Drill: Dormant: ApparatusFront: ", tips[4]);
+            Assert.Equal("TheDrill: Drill reset.", tips[5]);
+            Assert.False(DrillNetworkHandler.Instance.IsSlotFilled(DrillSlotId.DataChip));
+            foreach (DrillPartItem loose in UnityEngine.Object.FindObjectsOfType<DrillPartItem>().Where(p => p.IsSpawned && !p.isHeld))
+                loose.NetworkObject.Despawn();
         }
     }
 
