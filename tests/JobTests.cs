@@ -238,6 +238,27 @@ public class JobTests
     }
 
     [Fact]
+    public void HeldPartTakesTheConfiguredHoldPoseOrItsOwn()
+    {
+        lock (Gate)
+        {
+            Start();
+            DrillNetworkHandler handler = DrillNetworkHandler.Instance;
+            Item cable = DrillItems.ByKey["Cable"];
+            Plugin.Cfg.HoldPositionOverride["Cable"].Value = "0.1,0.2,0.3";
+            Grab(handler.ServerSpawnItem(cable, Vector3.zero, 10, 0).GetComponent<GrabbableObject>());
+            Assert.Equal(new Vector3(0.1f, 0.2f, 0.3f), cable.positionOffset);
+            Slot(DrillSlotId.PumpCable).Trigger.onInteract.Invoke(_player);
+            Plugin.Cfg.HoldPositionOverride["Cable"].Value = "0.1,0.2";
+            Grab(handler.ServerSpawnItem(cable, Vector3.zero, 10, 0).GetComponent<GrabbableObject>());
+            Assert.Equal(DrillPartSpec.All.First(s => s.Key == "Cable").PositionOffset, cable.positionOffset);
+            Plugin.Cfg.HoldPositionOverride["Cable"].Value = "";
+            _player.currentlyHeldObjectServer.NetworkObject.Despawn();
+            handler.ServerResetAll();
+        }
+    }
+
+    [Fact]
     public void SyncedRulesRoundTripThroughTheHandlerParse()
     {
         lock (Gate)
