@@ -58,6 +58,7 @@ public class JobTests
         {
             Start();
             Assert.NotNull(UnityEngine.Object.FindObjectOfType<DrillRig>());
+            Assert.Equal(2, DrillItems.ByKey["Battery"].spawnPrefab.GetComponentInChildren<MeshRenderer>().sharedMaterials.Length);
             DrillNetworkHandler handler = DrillNetworkHandler.Instance;
             Assert.Equal(DrillPhase.Dormant, handler.Phase);
 
