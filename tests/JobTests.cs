@@ -260,6 +260,26 @@ public class JobTests
     }
 
     [Fact]
+    public void ALoosePropInsideASlotTriggerIsPickedUp()
+    {
+        lock (Gate)
+        {
+            Start();
+            Vector3 slot = Slot(DrillSlotId.DataChip).Trigger.transform.position;
+            GrabbableObject prop = DrillNetworkHandler.Instance.ServerSpawnItem(DrillItems.ByKey["DataChip"], slot, 10, 0).GetComponent<GrabbableObject>();
+            _player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
+            _player.gameplayCamera.transform.position = slot - Vector3.forward;
+            typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(_player, [new UnityEngine.InputSystem.InputAction.CallbackContext { performed = true }]);
+            Engine.Run(1f);
+            _player.gameplayCamera = null;
+            Assert.Same(prop, _player.currentlyHeldObjectServer);
+            Assert.True(Slot(DrillSlotId.DataChip).Collider.enabled);
+            prop.NetworkObject.Despawn();
+        }
+    }
+
+    [Fact]
     public void SyncedRulesRoundTripThroughTheHandlerParse()
     {
         lock (Gate)
