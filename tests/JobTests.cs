@@ -280,6 +280,30 @@ public class JobTests
     }
 
     [Fact]
+    public void ADisabledModStillWritesEverySettingAndLoadsNothing()
+    {
+        lock (Gate)
+        {
+            Start();
+            string enabledPath = BepInEx.Paths.ConfigPath;
+            DrillConfig enabled = Plugin.Cfg;
+            Item battery = DrillItems.ByKey["Battery"];
+            BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "thedrill-off-" + Guid.NewGuid());
+            System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+            string file = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "DalvaTro.TheDrill.cfg");
+            System.IO.File.WriteAllText(file, "[General]\nEnableMod = false\n");
+            new GameObject("BepInEx").AddComponent<Plugin>();
+            string written = System.IO.File.ReadAllText(file);
+            typeof(Plugin).GetProperty("Cfg", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, enabled);
+            BepInEx.Paths.ConfigPath = enabledPath;
+            Assert.Contains("EnableMod = false", written);
+            Assert.Contains("[Hold.Battery]", written);
+            Assert.Contains("ChargerOverloadDamage = 10", written);
+            Assert.Same(battery, DrillItems.ByKey["Battery"]);
+        }
+    }
+
+    [Fact]
     public void SyncedRulesRoundTripThroughTheHandlerParse()
     {
         lock (Gate)
