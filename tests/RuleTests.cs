@@ -40,6 +40,20 @@ public class RuleTests
     }
 
     [Fact]
+    public void PartScrapIsDueOnlyOnItsMoonsAfterItsQuotas()
+    {
+        Assert.True(AcquisitionRules.Cable("S+", 2, false));
+        Assert.False(AcquisitionRules.Cable("B", 5, false));
+        Assert.False(AcquisitionRules.Cable("A", 1, false));
+        Assert.False(AcquisitionRules.Cable("A", 2, true));
+        Assert.True(AcquisitionRules.Battery("TitanLevel", null, 3, 3, false));
+        Assert.True(AcquisitionRules.Battery(null, " 8 Titan", 2, 2, false));
+        Assert.False(AcquisitionRules.Battery("TitanLevel", "8 Titan", 2, 3, false));
+        Assert.False(AcquisitionRules.Battery("TitanLevel", "8 Titan", 4, 4, false));
+        Assert.False(AcquisitionRules.Battery("RendLevel", "85 Rend", 3, 2, false));
+    }
+
+    [Fact]
     public void PartNamesMigrateOldNamesAndKeepTheRest()
     {
         Assert.Equal("Data Chip", PartNames.Migrate(" drill data chip "));
