@@ -128,6 +128,11 @@ public class JobTests
             StartOfRound.Instance.ResetShip();
             Assert.Equal(DrillPhase.Dormant, handler.Phase);
             Assert.False(handler.IsSlotFilled(DrillSlotId.Battery));
+
+            string file = GameNetworkManager.Instance.currentSaveFileName;
+            ES3.Save("LethalLibAllItemsList", new System.Collections.Generic.List<LethalLib.Modules.Items.ItemSaveOrderData> { new() { itemName = "Drill Battery" }, new() { itemName = "Shovel" } }, file);
+            DrillSaveData.MigrateLethalLibItemOrder();
+            Assert.Equal(["High-Voltage Battery", "Shovel"], ES3.Load<System.Collections.Generic.List<LethalLib.Modules.Items.ItemSaveOrderData>>("LethalLibAllItemsList", file).Select(e => e.itemName));
         }
     }
 
