@@ -83,6 +83,10 @@ public class JobTests
         Engine.Run(0.2f);
     }
 
+    /// <summary>A key press, handed to the game's own input handler.</summary>
+    private static void Press(object target, string handler) => target.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+        .Invoke(target, [new UnityEngine.InputSystem.InputAction.CallbackContext { performed = true }]);
+
     private static DrillSlotInteract Slot(DrillSlotId id) => UnityEngine.Object.FindObjectsOfType<DrillSlotInteract>().First(s => s.Def.Id == id);
 
     private static DrillNetworkHandler Filled()
@@ -146,8 +150,7 @@ public class JobTests
             var battery = (DrillPartItem)handler.ServerSpawnItem(DrillItems.ByKey["Battery"], Vector3.zero, 10, 0).GetComponent<GrabbableObject>();
             Grab(battery);
             _player.hoveringOverTrigger = UnityEngine.Object.FindObjectOfType<ItemCharger>().triggerScript;
-            typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(_player, [new UnityEngine.InputSystem.InputAction.CallbackContext { performed = true }]);
+            Press(_player, "Interact_performed");
             Engine.Run(3f);
             Assert.Equal(100, battery.Charge);
             Assert.True(handler.ChargerHot);
@@ -226,8 +229,7 @@ public class JobTests
             foreach (string line in new[] { "/drill bogus", "/drill give battery", "/drill give battery", "/drill fill", "/drill status", "/drill reset" })
             {
                 HUDManager.Instance.chatTextField.text = line;
-                typeof(HUDManager).GetMethod("SubmitChat_performed", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(HUDManager.Instance, [new UnityEngine.InputSystem.InputAction.CallbackContext { performed = true }]);
+                Press(HUDManager.Instance, "SubmitChat_performed");
             }
 
             HUDManager.TipShown -= seen;
@@ -274,8 +276,7 @@ public class JobTests
             GrabbableObject prop = DrillNetworkHandler.Instance.ServerSpawnItem(DrillItems.ByKey["DataChip"], slot, 10, 0).GetComponent<GrabbableObject>();
             _player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
             _player.gameplayCamera.transform.position = slot - Vector3.forward;
-            typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(_player, [new UnityEngine.InputSystem.InputAction.CallbackContext { performed = true }]);
+            Press(_player, "Interact_performed");
             Engine.Run(1f);
             _player.gameplayCamera = null;
             Assert.Same(prop, _player.currentlyHeldObjectServer);
