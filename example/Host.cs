@@ -100,6 +100,16 @@ for (string line; (line = Console.ReadLine()) != null;)
             terminal.screenText.text += rest; terminal.textAdded = rest.Length;
             terminal.OnSubmit();
             break;
+        case "round":
+            string[] moon = rest.Split(' ', 3);
+            TimeOfDay.Instance.timesFulfilledQuota = int.Parse(moon[0]);
+            round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+            round.currentLevel.riskLevel = moon[1];
+            round.currentLevel.PlanetName = moon[2];
+            round.insideAINodes = [new GameObject("AINode")];
+            round.waitForScrapToSpawnToSync([], []);
+            Console.WriteLine("scrap synced: " + string.Join(", ", round.LastSync.Select(r => r.TryGet(out NetworkObject no) ? no.GetComponent<GrabbableObject>().itemProperties.itemName : "?")));
+            break;
         case "save": GameNetworkManager.Instance.SaveGame(); break;
         case "fired": start.ResetShip(); break;
         default:
