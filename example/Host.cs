@@ -91,8 +91,7 @@ for (string line; (line = Console.ReadLine()) != null;)
             if (trigger == null) { Console.WriteLine("no trigger " + rest); break; }
             player.hoveringOverTrigger = trigger;
             if (trigger == charger.triggerScript)
-                typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(player, [new InputAction.CallbackContext { performed = true }]);
+                Press(player, "Interact_performed");
             else trigger.onInteract.Invoke(player);
             break;
         case "wait": Engine.Run(float.Parse(rest)); break;
@@ -114,12 +113,15 @@ for (string line; (line = Console.ReadLine()) != null;)
         case "fired": start.ResetShip(); break;
         default:
             hud.chatTextField.text = line.Trim();
-            typeof(HUDManager).GetMethod("SubmitChat_performed", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(hud, [new InputAction.CallbackContext { performed = true }]);
+            Press(hud, "SubmitChat_performed");
             break;
     }
     Engine.Run(0.2f);
 }
+
+// A key press, handed to the game's own input handler.
+static void Press(object target, string handler) => target.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+    .Invoke(target, [new InputAction.CallbackContext { performed = true }]);
 
 static GameObject Child(GameObject parent, string name)
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using TheDrill.Items;
 using GameNetcodeStuff;
 using TheDrill.Drill;
+using TheDrill.Items;
 using TheDrill.Networking;
 using Unity.Netcode;
 using UnityEngine;
