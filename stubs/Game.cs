@@ -47,6 +47,7 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void LoadItemSaveData(int saveData) { }
     public virtual void GrabItem() { }
     public virtual void DiscardItem() { }
+    public void EnablePhysics(bool enable) { foreach (var c in GetComponentsInChildren<Collider>()) c.enabled = enable; }
     public void SetScrapValue(int v) { scrapValue = v; var scan = GetComponentInChildren<ScanNodeProperties>(); if (scan != null) { scan.scrapValue = v; scan.subText = $"Value: ${v}"; } }
 }
 
@@ -117,7 +118,7 @@ namespace GameNetcodeStuff
             ItemSlots[slot] = item; currentItemSlot = slot;
             item.parentObject = localItemHolder; item.playerHeldBy = this; item.isHeld = true; item.hasHitGround = false;
             currentlyHeldObjectServer = item; isHoldingObject = true; twoHanded = item.itemProperties.twoHanded;
-            item.GrabItem(); item.EquipItem();
+            item.EnablePhysics(false); item.GrabItem(); item.EquipItem();
             isGrabbingObjectAnimation = false; currentlyGrabbingObject = null;
         }
 
@@ -128,7 +129,7 @@ namespace GameNetcodeStuff
             ItemSlots[currentItemSlot] = null; item.isHeld = false; item.playerHeldBy = null; item.parentObject = null;
             item.transform.position = placeObject ? placePosition : transform.position + transform.forward;
             carryWeight = Mathf.Clamp(carryWeight - (item.itemProperties.weight - 1f), 1f, 10f);
-            currentlyHeldObjectServer = null; isHoldingObject = false; twoHanded = false; item.DiscardItem();
+            currentlyHeldObjectServer = null; isHoldingObject = false; twoHanded = false; item.EnablePhysics(true); item.DiscardItem();
             HUDManager.Instance?.ClearControlTips();
         }
 
@@ -139,6 +140,9 @@ namespace GameNetcodeStuff
             if (hoveringOverTrigger != null && hoveringOverTrigger.interactable) hoveringOverTrigger.Interact(transform);
             else BeginGrabObject();
         }
+
+        // The local player refreshes what it hovers every frame.
+        private void Update() { if (IsOwner && isPlayerControlled && !isPlayerDead) SetHoverTipAndCurrentInteractTrigger(); }
 
         private bool Look(out RaycastHit hit) => Physics.Raycast(new Ray(gameplayCamera.transform.position, gameplayCamera.transform.forward), out hit, grabDistance, interactableObjectsMask);
 
