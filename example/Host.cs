@@ -34,12 +34,19 @@ ItemDropship dropship = new GameObject("Dropship").AddComponent<ItemDropship>();
 dropship.itemSpawnPositions = [new GameObject("DropPoint").transform];
 ItemCharger charger = new GameObject("Charger").AddComponent<ItemCharger>();
 charger.triggerScript = charger.gameObject.AddComponent<InteractTrigger>();
+// The charger stands in the ship, away from the drill, its trigger on the interactable layer.
+charger.transform.position = new Vector3(0f, 1f, -20f);
+charger.gameObject.layer = 9;
+charger.gameObject.AddComponent<BoxCollider>().isTrigger = true;
 
 PlayerControllerB player = new GameObject("Player").AddComponent<PlayerControllerB>();
 player.thisController = player.gameObject.AddComponent<CharacterController>();
 player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
 player.gameplayCamera.transform.SetParent(player.transform, false);
 player.localItemHolder = player.serverItemHolder = player.transform;
+player.playerBodyAnimator = player.gameObject.AddComponent<Animator>();
+player.cursorIcon = new GameObject("CursorIcon").AddComponent<UnityEngine.UI.Image>();
+player.cursorTip = new GameObject("CursorTip").AddComponent<TextMeshProUGUI>();
 GameNetworkManager.Instance.localPlayerController = player;
 
 GameObject ship = new GameObject("StartOfRound");
@@ -70,6 +77,7 @@ Engine.LoadScene("CompanyBuilding", () =>
     new GameObject("DrillPlatformLights");
 });
 Engine.Run(0.5f);
+string cursor = "", controls = "", health = "100";
 
 for (string line; (line = Console.ReadLine()) != null;)
 {
@@ -83,19 +91,16 @@ for (string line; (line = Console.ReadLine()) != null;)
             GrabbableObject item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
                 .FirstOrDefault(g => !g.isHeld && string.Equals(g.itemProperties.itemName, rest, StringComparison.OrdinalIgnoreCase));
             if (item == null) { Console.WriteLine("no loose " + rest); break; }
-            player.currentlyGrabbingObject = item;
-            player.StartCoroutine(player.GrabObject());
+            AimAndInteract(player, item.transform);
             break;
         case "interact":
             InteractTrigger trigger = UnityEngine.Object.FindObjectsOfType<InteractTrigger>().FirstOrDefault(t => t.name == rest || t.name.EndsWith("_" + rest));
             if (trigger == null) { Console.WriteLine("no trigger " + rest); break; }
-            player.hoveringOverTrigger = trigger;
-            if (trigger == charger.triggerScript)
-                Press(player, "Interact_performed");
-            else trigger.onInteract.Invoke(player);
+            AimAndInteract(player, trigger.transform);
             break;
         case "wait": Engine.Run(float.Parse(rest)); break;
         case "terminal":
+            terminal.terminalInUse = true;
             terminal.screenText.text += rest; terminal.textAdded = rest.Length;
             terminal.OnSubmit();
             break;
@@ -117,6 +122,26 @@ for (string line; (line = Console.ReadLine()) != null;)
             break;
     }
     Engine.Run(0.2f);
+    Changed("[cursor] ", ref cursor, player.cursorTip.text);
+    Changed("[controls] ", ref controls, string.Join(" / ", hud.controlTipLines.Select(t => t.text).Where(t => t != "")));
+    Changed("[health] ", ref health, player.health.ToString());
+}
+
+// What the player sees, printed on one line when it changed.
+static void Changed(string label, ref string last, string now)
+{
+    now = now.Replace("\n", " / ");
+    if (now != last) Console.WriteLine(label + (last = now));
+}
+
+// The player steps up to the target and looks at it, a frame passes, interact is pressed and
+// any grab it starts is let finish.
+static void AimAndInteract(PlayerControllerB player, Transform target)
+{
+    player.transform.SetPositionAndRotation(target.position - Vector3.forward, Quaternion.identity);
+    Engine.Frame();
+    Press(player, "Interact_performed");
+    do Engine.Frame(); while (player.isGrabbingObjectAnimation);
 }
 
 // A key press, handed to the game's own input handler.
@@ -137,5 +162,8 @@ static Item GameItem<T>(string name) where T : GrabbableObject
     item.itemName = name;
     item.spawnPrefab = LethalLib.Modules.NetworkPrefabs.CreateNetworkPrefab(name);
     item.spawnPrefab.AddComponent<T>().itemProperties = item;
+    item.spawnPrefab.AddComponent<BoxCollider>();
+    item.spawnPrefab.layer = 6;
+    item.spawnPrefab.tag = "PhysicsProp";
     return item;
 }
