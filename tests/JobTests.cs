@@ -35,6 +35,9 @@ public class JobTests
         charger.triggerScript = charger.gameObject.AddComponent<InteractTrigger>();
         _player = new GameObject("Player").AddComponent<PlayerControllerB>();
         _player.localItemHolder = _player.transform;
+        _player.playerBodyAnimator = _player.gameObject.AddComponent<Animator>();
+        _player.cursorIcon = new GameObject("CursorIcon").AddComponent<UnityEngine.UI.Image>();
+        _player.cursorTip = new GameObject("CursorTip").AddComponent<TMPro.TextMeshProUGUI>();
         GameNetworkManager.Instance.localPlayerController = _player;
         GameObject ship = new GameObject("StartOfRound");
         ship.SetActive(false);
@@ -71,8 +74,12 @@ public class JobTests
 
             // Empty-handed at the filled, removable slot hands the chip back.
             slot.Trigger.onInteract.Invoke(_player);
-            Engine.Run(0.2f);
+            Engine.Run(1f);
             Assert.False(handler.IsSlotFilled(DrillSlotId.DataChip));
+            GrabbableObject back = _player.currentlyHeldObjectServer;
+            Assert.Equal("Data Chip", back?.itemProperties.itemName);
+            _player.DiscardHeldObject();
+            back.NetworkObject.Despawn();
         }
     }
 
@@ -80,7 +87,7 @@ public class JobTests
     {
         _player.currentlyGrabbingObject = item;
         _player.StartCoroutine(_player.GrabObject());
-        Engine.Run(0.2f);
+        Engine.Run(0.5f);
     }
 
     /// <summary>A key press, handed to the game's own input handler.</summary>
@@ -173,6 +180,7 @@ public class JobTests
             StartOfRound.Instance.shipHasLanded = true;
             void Type(string text)
             {
+                terminal.terminalInUse = true;
                 terminal.screenText.text += text;
                 terminal.textAdded = text.Length;
                 terminal.OnSubmit();
@@ -188,6 +196,7 @@ public class JobTests
             Type("confirm");
             Assert.Equal(ChipOrder.Queued, handler.ChipState);
             Assert.Equal(80, terminal.groupCredits);
+            Assert.Contains("Your new balance is $80.", terminal.screenText.text);
             Engine.Run(30f);
             Assert.Equal(ChipOrder.Delivered, handler.ChipState);
             DrillPartItem chip = UnityEngine.Object.FindObjectsOfType<DrillPartItem>().Single(p => p.transform.parent == StartOfRound.Instance.propsContainer);
