@@ -37,7 +37,9 @@ charger.triggerScript = charger.gameObject.AddComponent<InteractTrigger>();
 // The charger stands in the ship, away from the drill, its trigger on the interactable layer.
 charger.transform.position = new Vector3(0f, 1f, -20f);
 charger.gameObject.layer = 9;
-charger.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+BoxCollider chargerBox = charger.gameObject.AddComponent<BoxCollider>();
+chargerBox.isTrigger = true;
+chargerBox.size = Vector3.one * 0.5f;
 
 PlayerControllerB player = new GameObject("Player").AddComponent<PlayerControllerB>();
 player.thisController = player.gameObject.AddComponent<CharacterController>();

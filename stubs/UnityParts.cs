@@ -260,12 +260,13 @@ namespace UnityEngine
                 tmax = Math.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
+            if (axis < 0) return false; // as in Unity, a ray that starts inside the box does not hit it
             Vector3 local = o + d * tmin + center;
             Vector3 point = transform.TransformPoint(local);
             float dist = (point - ray.origin).magnitude;
             if (dist > maxDistance) return false;
-            Vector3 n = Vector3.zero; if (axis >= 0) n[axis] = sign;
-            hit = new RaycastHit { point = point, distance = dist, collider = this, normal = axis >= 0 ? transform.TransformDirection(n).normalized : -ray.direction };
+            Vector3 n = Vector3.zero; n[axis] = sign;
+            hit = new RaycastHit { point = point, distance = dist, collider = this, normal = transform.TransformDirection(n).normalized };
             return true;
         }
         internal virtual bool Box(out Vector3 center, out Vector3 size) { center = Vector3.zero; size = Vector3.one; return true; }
