@@ -156,10 +156,12 @@ public class JobTests
             DrillNetworkHandler handler = DrillNetworkHandler.Instance;
             var battery = (DrillPartItem)handler.ServerSpawnItem(DrillItems.ByKey["Battery"], Vector3.zero, 10, 0).GetComponent<GrabbableObject>();
             Grab(battery);
+            ShipLights lights = StartOfRound.Instance.shipRoomLights = new GameObject("ShipLights").AddComponent<ShipLights>();
             _player.hoveringOverTrigger = UnityEngine.Object.FindObjectOfType<ItemCharger>().triggerScript;
             Press(_player, "Interact_performed");
             Engine.Run(3f);
             Assert.Equal(100, battery.Charge);
+            Assert.True(lights.areLightsOn);
             Assert.True(handler.ChargerHot);
             Assert.InRange(_player.health, 1, 99);
             Slot(DrillSlotId.Battery).Trigger.onInteract.Invoke(_player);

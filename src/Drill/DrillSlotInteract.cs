@@ -4,7 +4,6 @@
  * pressing it empty-handed at a filled, removable slot asks for the part back.
  */
 using GameNetcodeStuff;
-using TheDrill.Items;
 using TheDrill.Networking;
 using UnityEngine;
 
@@ -40,10 +39,8 @@ public class DrillSlotInteract : MonoBehaviour
         GrabbableObject held = player.currentlyHeldObjectServer;
         if (held != null)
         {
-            int charge = held is DrillPartItem part ? part.Charge : 0;
             player.DiscardHeldObject();
-            held.NetworkObject.Despawn();
-            handler.InsertItemServerRpc((int)Def.Id, ItemLookup.Hash(held.itemProperties), held.scrapValue, charge, player.transform.position);
+            handler.InsertItemServerRpc((int)Def.Id, held.NetworkObject, (int)player.playerClientId, player.transform.position);
         }
         else if (handler.IsSlotFilled(Def.Id) && Def.Removable)
         {

@@ -151,9 +151,9 @@ internal sealed class ChargerOverload : MonoBehaviour
             yield return null;
         }
 
-        if (lights != null)
+        if (lights != null && wasOn)
         {
-            lights.SetShipLightsOnLocalClientOnly(false);
+            lights.SetShipLightsOnLocalClientOnly(true);
         }
 
         // Replaces the 0 and 1 flicker values with -1 and drops the battery reference before the

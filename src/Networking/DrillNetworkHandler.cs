@@ -388,15 +388,26 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void InsertItemServerRpc(int slotIndex, int itemHash, int scrapValue, int charge, Vector3 refundPosition)
+    public void InsertItemServerRpc(int slotIndex, NetworkObjectReference heldRef, int playerId, Vector3 refundPosition, ServerRpcParams rpc = default)
     {
         DrillSlotId id;
+        NetworkObject netObj;
 
         if (slotIndex < 0 || slotIndex >= TheDrill.Drill.DrillSlotDefinitions.Count)
         {
             return;
         }
 
+        // Only the item the sender has just let go of goes in, with its own value and charge.
+        if (!IsRequester(playerId, rpc) || !heldRef.TryGet(out netObj) || netObj.GetComponent<GrabbableObject>() is not { } held || held.isHeld)
+        {
+            return;
+        }
+
+        int itemHash = ItemLookup.Hash(held.itemProperties);
+        int scrapValue = held.scrapValue;
+        int charge = held is DrillPartItem part ? part.Charge : 0;
+        netObj.Despawn();
         id = (DrillSlotId)slotIndex;
         DrillSlotDefinition def = TheDrill.Drill.DrillSlotDefinitions.Get(id);
         Item item = ItemLookup.Find(itemHash);
