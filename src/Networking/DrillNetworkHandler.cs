@@ -398,7 +398,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
             return;
         }
 
-        // Only the item the sender has just let go of goes in, with its own value and charge.
+        // Only a spawned item in no one's hand goes in, with its own value and charge.
         if (!IsRequester(playerId, rpc) || !heldRef.TryGet(out netObj) || netObj.GetComponent<GrabbableObject>() is not { } held || held.isHeld)
         {
             return;
