@@ -146,7 +146,7 @@ public class DrillRig : MonoBehaviour
     /// Each cord bone with its rest local position; cord extension is always applied relative to
     /// these, never to the current position.
     /// </summary>
-    private readonly List<(Transform Link, Vector3 Graph)> _cordLinks = [];
+    private readonly List<(Transform Link, Vector3 RestPosition)> _cordLinks = [];
     /// <summary>
     /// Slots reported filled since the last refresh; only these get insert effects, so parts
     /// already present on join or rebind appear without playing effects.
@@ -504,8 +504,8 @@ public class DrillRig : MonoBehaviour
 
         // The ladder anchor sits midway up; with the default ends of -3.15 and 1.72 its y is
         // -0.715.
-        var root = new Vector3(side * 1.98f, (bottom.y + top.y) * 0.5f, z);
-        Transform ladder = CreateAnchor(name, Body, root, localOut);
+        var middle = new Vector3(side * 1.98f, (bottom.y + top.y) * 0.5f, z);
+        Transform ladder = CreateAnchor(name, Body, middle, localOut);
         GameObject go = new GameObject(name + "Trigger");
         go.transform.SetParent(_triggerRoot, false);
 
@@ -829,14 +829,14 @@ public class DrillRig : MonoBehaviour
         );
 
         float cordExtension = DrillMotion.CordExtension(phase, handler.PhaseElapsed);
-        foreach ((Transform link, Vector3 graph) in _cordLinks)
+        foreach ((Transform link, Vector3 restPosition) in _cordLinks)
         {
             if (link != null)
             {
                 // The extension is split evenly over the links, and each link moves along the
                 // direction of its own rest offset. For example, 0.7 over 7 links moves each link
                 // 0.1; a link resting at its parent's origin does not move.
-                link.localPosition = graph + (graph.normalized * (cordExtension / _cordLinks.Count));
+                link.localPosition = restPosition + (restPosition.normalized * (cordExtension / _cordLinks.Count));
             }
         }
 

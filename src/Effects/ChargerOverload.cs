@@ -243,15 +243,15 @@ internal sealed class ChargerPrompt
     internal void Sync(InteractTrigger trigger, bool hot, GrabbableObject held, bool reaching = false)
     {
         var battery = held as DrillPartItem;
-        bool battleReadyBattery = battery != null && battery.HasBattery;
+        bool holdingBattery = battery != null && battery.HasBattery;
         // A different trigger, or nothing left to override, restores the saved trigger first, so
         // its stock values are put back before any new capture.
-        if (_trigger != null && (_trigger != trigger || (!hot && !reaching && !battleReadyBattery)))
+        if (_trigger != null && (_trigger != trigger || (!hot && !reaching && !holdingBattery)))
         {
             Restore(held);
         }
 
-        if (trigger == null || (!hot && !reaching && !battleReadyBattery))
+        if (trigger == null || (!hot && !reaching && !holdingBattery))
         {
             return;
         }
@@ -268,12 +268,12 @@ internal sealed class ChargerPrompt
         }
 
         // The stock charger animation is turned off while the drill battery is held.
-        trigger.specialCharacterAnimation = !battleReadyBattery && _specialAnimation;
-        trigger.twoHandedItemAllowed = battleReadyBattery || _twoHanded;
-        trigger.hoverTip = battleReadyBattery ? Label(hot, battery.Charge) : _hover;
+        trigger.specialCharacterAnimation = !holdingBattery && _specialAnimation;
+        trigger.twoHandedItemAllowed = holdingBattery || _twoHanded;
+        trigger.hoverTip = holdingBattery ? Label(hot, battery.Charge) : _hover;
         // Interactable only while a battery part below 100 is held and the charger is neither hot
         // nor reaching; the disabled tip checks reaching first, then hot, then full.
-        trigger.interactable = !hot && !reaching && battleReadyBattery && battery.Charge < 100;
+        trigger.interactable = !hot && !reaching && holdingBattery && battery.Charge < 100;
         trigger.disabledHoverTip = reaching ? "Charging..." : hot ? "It's too hot to touch" : "Already fully charged";
     }
 

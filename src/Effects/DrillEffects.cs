@@ -352,10 +352,10 @@ namespace TheDrill.Effects
         {
             // Looks for a child named DrillPlatformLights under the rig root's parent, and
             // includes inactive lights.
-            Transform placed = _rig.Root.parent != null ? _rig.Root.parent.Find("DrillPlatformLights") : null;
+            Transform group = _rig.Root.parent != null ? _rig.Root.parent.Find("DrillPlatformLights") : null;
             // Without that group the arrays stay empty and FlickerPlatformLights returns early.
-            if (placed == null) return;
-            _platformLights = placed.GetComponentsInChildren<Light>(true);
+            if (group == null) return;
+            _platformLights = group.GetComponentsInChildren<Light>(true);
             _platformBase = _platformLights.Select(l => l.intensity).ToArray();
         }
 

@@ -204,10 +204,10 @@ internal sealed class BatteryGrip : MonoBehaviour
             _coil = null;
             return;
         }
-        bool local1p = owner == local;
+        bool firstPerson = owner == local;
         // Remote holders are only moved during a coil reach, and otherwise keep their normal held
         // pose.
-        if (!local1p && _coil == null) return;
+        if (!firstPerson && _coil == null) return;
         if (owner.inVehicleAnimation || owner.isClimbingLadder || owner.inSpecialInteractAnimation) return;
 
         if (_owner != owner)
@@ -217,11 +217,11 @@ internal sealed class BatteryGrip : MonoBehaviour
             _pickedUp = UnityEngine.Time.time;
             // First person uses the arms rig and third person the body model's spine, so arm
             // lookup is redone each time the owner changes.
-            Transform? rig = local1p ? owner.playerModelArmsMetarig :
+            Transform? rig = firstPerson ? owner.playerModelArmsMetarig :
                 owner.transform.Find("ScavengerModel/metarig/spine");
             _left = Arm.Find(rig, "L");
             _right = Arm.Find(rig, "R");
-            Plugin.Debug($"Battery grip: firstPerson={local1p}, left={_left is not null}, right={_right is not null}.");
+            Plugin.Debug($"Battery grip: firstPerson={firstPerson}, left={_left is not null}, right={_right is not null}.");
         }
 
         TheDrill.Networking.DrillNetworkHandler? net = TheDrill.Networking.DrillNetworkHandler.Instance;
@@ -234,7 +234,7 @@ internal sealed class BatteryGrip : MonoBehaviour
         if (_coil != null && _release >= 0 && UnityEngine.Time.time - _release >= 0.32f) _coil = null;
         // Before contact, the local player is slid across the ground toward the stance node at up
         // to 3.8 m/s. Offsets under 2 cm (0.0004 squared) are ignored.
-        if (local1p && _coil != null && _stance != null && _release < 0 && reaching < 0.85f && owner.thisController != null && owner.thisController.enabled)
+        if (firstPerson && _coil != null && _stance != null && _release < 0 && reaching < 0.85f && owner.thisController != null && owner.thisController.enabled)
         {
             Vector3 delta = Vector3.ProjectOnPlane(_stance.position - owner.transform.position, Vector3.up);
             if (delta.sqrMagnitude > 0.0004f)
@@ -243,21 +243,21 @@ internal sealed class BatteryGrip : MonoBehaviour
 
         Vector3 position = transform.position;
         Quaternion rotation = transform.rotation;
-        if (local1p && _spec != null && owner.gameplayCamera != null)
+        if (firstPerson && _spec != null && owner.gameplayCamera != null)
         {
             Transform camera = owner.gameplayCamera.transform;
-            // leverage and twist are how far the item's current offsets differ from the spec's,
-            // and they carry over to the camera-relative pose.
-            Vector3 leverage = _item.itemProperties.positionOffset - _spec.PositionOffset;
-            Vector3 twist = _item.itemProperties.rotationOffset - _spec.RotationOffset;
+            // positionDelta and rotationDelta are how far the item's current offsets differ from the
+            // spec's, and they carry over to the camera-relative pose.
+            Vector3 positionDelta = _item.itemProperties.positionOffset - _spec.PositionOffset;
+            Vector3 rotationDelta = _item.itemProperties.rotationOffset - _spec.RotationOffset;
             float seat = TheDrill.Effects.ChargeMotion.Ease((UnityEngine.Time.time - _pickedUp) / 0.24f);
             // Height is -0.32 - 0.19 * (1 - seat): -0.51 at seat 0 and -0.32 at seat 1.
             Vector3 carry = new(0f, -0.32f - 0.19f * (1 - seat), 0.68f);
-            carry += leverage;
+            carry += positionDelta;
             // Depth is kept at 0.54 m or more in front of the camera.
             carry.z = Mathf.Max(0.54f, carry.z);
             position = camera.position + camera.rotation * carry;
-            rotation = camera.rotation * Quaternion.Euler(new Vector3(-3f, 0f, 0f) + twist);
+            rotation = camera.rotation * Quaternion.Euler(new Vector3(-3f, 0f, 0f) + rotationDelta);
         }
 
         if (_coil != null)
@@ -279,7 +279,7 @@ internal sealed class BatteryGrip : MonoBehaviour
             position = Vector3.Lerp(position, seat, blend);
             rotation = Quaternion.Slerp(rotation, pack, blend);
         }
-        else if (!local1p) return;
+        else if (!firstPerson) return;
 
         transform.SetPositionAndRotation(position, rotation);
         // Arms are posed only when both are found, and their rotations are saved first so Update

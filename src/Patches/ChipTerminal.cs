@@ -71,16 +71,16 @@ namespace TheDrill.Patches
             // example, screen text ending in "buy chip" with textAdded 8 yields "buy chip".
             // Out-of-range counts fall through to the game.
             if (added < 1 || added > typed.Length) return true;
-            string light = typed.Substring(typed.Length - added).Trim();
+            string command = typed.Substring(typed.Length - added).Trim();
 
             bool asking = _confirm != null && term.currentNode == _confirm;
-            bool ordering = !asking && AcquisitionRules.IsOrder(light);
+            bool ordering = !asking && AcquisitionRules.IsOrder(command);
 
             // Anything else belongs to the game. Only the confirm screen takes a confirm or deny.
             if (!ordering && !asking) return true;
             // On the confirm screen, anything other than a confirm or deny word goes to the game's
             // parser.
-            if (asking && !AcquisitionRules.IsConfirm(light) && !AcquisitionRules.IsDeny(light)) return true;
+            if (asking && !AcquisitionRules.IsConfirm(command) && !AcquisitionRules.IsDeny(command)) return true;
 
             DrillNetworkHandler handler = DrillNetworkHandler.Instance;
             PlayerControllerB buyer = GameNetworkManager.Instance?.localPlayerController;
@@ -89,7 +89,7 @@ namespace TheDrill.Patches
                 __result = Screen(ref _reply, "The ordering system is offline.\n\n", false, ErrorSound, 35);
                 return false;
             }
-            if (asking && AcquisitionRules.IsDeny(light))
+            if (asking && AcquisitionRules.IsDeny(command))
             {
                 __result = Screen(ref _reply, "Cancelled order.\n\n", false, -1, 35);
                 return false;
