@@ -291,6 +291,7 @@ namespace UnityEngine
     /// <summary>Physics over the enabled box colliders of the loaded scenes.</summary>
     public static class Physics
     {
+        public const int DefaultRaycastLayers = -5;
         private static IEnumerable<RaycastHit> All(Ray ray, float max, int mask, QueryTriggerInteraction q)
         {
             foreach (var c in Object.FindObjectsOfType<Collider>())

@@ -476,7 +476,7 @@ public class DrillRig : MonoBehaviour
         Vector3 bottom = new Vector3(side * 2.3f, -3.15f, z);
         Vector3 top = new Vector3(side * 0.7f, 1.72f, z);
         // Uses the round's collider mask when StartOfRound exists, otherwise a fixed mask.
-        int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
+        int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : Physics.DefaultRaycastLayers;
         // The downward ray starts under the ladder's outer x at body y -0.8 and reaches 4 world
         // units. A hit is only used if it lies below body y -1.1, so the body's own underside
         // cannot pull the bottom up. For example, a floor at -2.9 gives a bottom of -2.87.

@@ -227,14 +227,14 @@ internal sealed class BatteryGrip : MonoBehaviour
         TheDrill.Networking.DrillNetworkHandler? net = TheDrill.Networking.DrillNetworkHandler.Instance;
         // reaching is seconds since contact plus 0.85. For example, 0.5 s before contact gives
         // 0.35, and contact itself gives 0.85.
-        float reaching = net != null ? (float)(net.ServerNow - _contact) + 0.85f : 0f;
+        float reaching = net != null ? (float)(net.ServerNow - _contact) + TheDrill.Effects.ChargeMotion.ContactSeconds : 0f;
         // The reach target is dropped once reaching passes 1.4, which is 0.55 s after contact, or
         // at once without a network handler.
-        if (_coil != null && _release < 0 && (net == null || reaching > 1.4000001f)) _coil = null;
-        if (_coil != null && _release >= 0 && UnityEngine.Time.time - _release >= 0.32f) _coil = null;
+        if (_coil != null && _release < 0 && (net == null || reaching > TheDrill.Effects.ChargeMotion.ContactSeconds + 0.55f)) _coil = null;
+        if (_coil != null && _release >= 0 && UnityEngine.Time.time - _release >= TheDrill.Effects.ChargeMotion.ReturnSeconds) _coil = null;
         // Before contact, the local player is slid across the ground toward the stance node at up
         // to 3.8 m/s. Offsets under 2 cm (0.0004 squared) are ignored.
-        if (firstPerson && _coil != null && _stance != null && _release < 0 && reaching < 0.85f && owner.thisController != null && owner.thisController.enabled)
+        if (firstPerson && _coil != null && _stance != null && _release < 0 && reaching < TheDrill.Effects.ChargeMotion.ContactSeconds && owner.thisController != null && owner.thisController.enabled)
         {
             Vector3 delta = Vector3.ProjectOnPlane(_stance.position - owner.transform.position, Vector3.up);
             if (delta.sqrMagnitude > 0.0004f)

@@ -117,7 +117,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         if (reject == null)
         {
             ChipState = TheDrill.Items.ChipOrder.Queued;
-            terminal!.groupCredits -= 120;
+            terminal!.groupCredits -= AcquisitionRules.ChipPrice;
             terminal.numberOfItemsInDropship++;
             _chipSlotReserved = true;
             terminal.SyncGroupCreditsClientRpc(terminal.groupCredits, terminal.numberOfItemsInDropship);
@@ -560,7 +560,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
             return;
         }
 
-        contactAt = ServerNow + 0.85f;
+        contactAt = ServerNow + TheDrill.Effects.ChargeMotion.ContactSeconds;
         ChargerInUse.Value = true;
         BatteryReachClientRpc(batteryRef, contactAt);
         StartCoroutine(ServerReach(battery, player, station, contactAt));
@@ -603,7 +603,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         }
 
         Plugin.Debug("High-Voltage Battery at coil. Starting overload.");
-        ChargerHotUntil.Value = ServerNow + 3d +
+        ChargerHotUntil.Value = ServerNow + TheDrill.Effects.ChargerOverload.SequenceSeconds +
             Mathf.Max(0, Plugin.Cfg.ChargerCooldownSeconds.Value);
         BatteryOverloadClientRpc(battery.NetworkObject, (int)player.playerClientId, Plugin.Cfg.ChargerOverloadDamage.Value);
         StartCoroutine(ServerFinishCharge(battery));
@@ -617,7 +617,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
 
     private IEnumerator ServerFinishCharge(DrillPartItem battery)
     {
-        yield return new WaitForSeconds(1.6f);
+        yield return new WaitForSeconds(TheDrill.Effects.ChargerOverload.ChargeCompleteAt);
         if (battery != null && battery.IsSpawned)
         {
             battery.ServerSetCharge(100);

@@ -232,11 +232,10 @@ namespace TheDrill.Networking
                 if (charges.Length == 0 && ES3.Load(KeyVersion, file, 1) < 2)
                 {
                     charges = new int[DrillSlotDefinitions.Count];
-                    // Index 3 is the battery slot here; it gets a charge of 100 only if a part
-                    // name was stored there.
-                    if (names.Length > 3 && !string.IsNullOrEmpty(names[3]))
+                    // The battery slot gets a charge of 100 only if a part name was stored there.
+                    if (names.Length > (int)DrillSlotId.Battery && !string.IsNullOrEmpty(names[(int)DrillSlotId.Battery]))
                     {
-                        charges[3] = 100;
+                        charges[(int)DrillSlotId.Battery] = 100;
                     }
                 }
 

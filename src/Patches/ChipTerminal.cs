@@ -91,7 +91,7 @@ namespace TheDrill.Patches
             }
             if (asking && AcquisitionRules.IsDeny(command))
             {
-                __result = Screen(ref _reply, "Cancelled order.\n\n", false, -1, 35);
+                __result = Screen(ref _reply, AcquisitionRules.CancelText, false, -1, 35);
                 return false;
             }
 
