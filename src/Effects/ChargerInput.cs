@@ -7,6 +7,7 @@
  */
 namespace TheDrill.Effects;
 
+using GameNetcodeStuff;
 using TheDrill.Items;
 using TheDrill.Networking;
 using UnityEngine;
@@ -18,7 +19,7 @@ using UnityEngine.InputSystem;
 /// </summary>
 internal static class ChargerInput
 {
-    private static bool AtCharger(GameNetcodeStuff.PlayerControllerB player, out DrillPartItem battery)
+    private static bool AtCharger(PlayerControllerB player, out DrillPartItem battery)
     {
         battery = null;
         // Any menu, chat, animation, ladder, jetpack, interact block or sinking past 0.73 rejects
@@ -51,7 +52,7 @@ internal static class ChargerInput
     }
 
     /// <summary>Handles an interact press at the charger; returns true when the press was taken.</summary>
-    internal static bool HandlePress(GameNetcodeStuff.PlayerControllerB player)
+    internal static bool HandlePress(PlayerControllerB player)
     {
         if (!AtCharger(player, out var battery))
         {
@@ -63,7 +64,7 @@ internal static class ChargerInput
     }
 
     /// <summary>Runs after the hover refresh: handles the press and keeps the cursor tip current.</summary>
-    internal static void AfterHover(GameNetcodeStuff.PlayerControllerB player)
+    internal static void AfterHover(PlayerControllerB player)
     {
         if (!AtCharger(player, out var battery))
         {
@@ -95,7 +96,7 @@ internal static class ChargerInput
     /// </summary>
     private static int _lastRequestFrame = -1;
 
-    internal static void Request(GameNetcodeStuff.PlayerControllerB player, DrillPartItem battery)
+    internal static void Request(PlayerControllerB player, DrillPartItem battery)
     {
         if (_lastRequestFrame == Time.frameCount)
         {

@@ -107,7 +107,7 @@ internal static class DrillItems
         item.materialVariants = new Material[0];
         item.spawnPositionTypes = new List<ItemGroup>();
         // Inventory icon from the embedded chip artwork.
-        var texture = TheDrill.Models.EmbeddedAssets.Texture("Textures", "chip_note.png", false);
+        var texture = EmbeddedAssets.Texture("Textures", "chip_note.png", false);
         if (texture != null)
         {
             item.itemIcon = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height),
@@ -378,7 +378,7 @@ internal static class DrillItems
 
         // The note's chip artwork material.
         if (_noteRenderer != null)
-            _noteRenderer.sharedMaterial = TheDrill.Models.MaterialLibrary.Get("decal:chip_note");
+            _noteRenderer.sharedMaterial = MaterialLibrary.Get("decal:chip_note");
         // Runs after donor is resolved, because the note's fallback path uses the donor's sounds.
         if (NoteItem != null)
             CopyStickyNote(NoteItem, all, donor);

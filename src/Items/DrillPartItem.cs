@@ -190,7 +190,7 @@ public class DrillPartItem : PhysicsProp
             spec.RotationOffset);
     }
 
-    private static UnityEngine.Vector3 ParseOr(string s, UnityEngine.Vector3 fallback)
+    private static Vector3 ParseOr(string s, Vector3 fallback)
     {
         // Accepts "x,y,z" with invariant-culture floats, such as "0.1,0.25,-0.05". A wrong count
         // of parts or any unparseable part returns the fallback.
@@ -203,7 +203,7 @@ public class DrillPartItem : PhysicsProp
         return float.TryParse(parts[0], System.Globalization.NumberStyles.Float, c, out float x)
                && float.TryParse(parts[1], System.Globalization.NumberStyles.Float, c, out float y)
                && float.TryParse(parts[2], System.Globalization.NumberStyles.Float, c, out float z)
-            ? new UnityEngine.Vector3(x, y, z)
+            ? new Vector3(x, y, z)
             : fallback;
     }
 

@@ -8,6 +8,10 @@
  */
 using System;
 using System.Collections.Generic;
+using GameNetcodeStuff;
+using TheDrill.Drill;
+using TheDrill.Effects;
+using TheDrill.Networking;
 using UnityEngine;
 namespace TheDrill.Items;
 
@@ -113,7 +117,7 @@ internal sealed class BatteryGrip : MonoBehaviour
 {
     private DrillPartItem? _item;
     private DrillPartSpec? _spec;
-    private GameNetcodeStuff.PlayerControllerB? _owner;
+    private PlayerControllerB? _owner;
     private Arm? _left, _right;
     /// <summary>
     /// True while the arm bones hold this script's pose and their earlier rotations are saved for
@@ -162,7 +166,7 @@ internal sealed class BatteryGrip : MonoBehaviour
     {
         if (_coil == null || _owner == null) return;
         _releaseOrigin = _coil.position - _owner.transform.position;
-        _release = UnityEngine.Time.time;
+        _release = Time.time;
     }
 
     private void OnDisable()
@@ -188,13 +192,13 @@ internal sealed class BatteryGrip : MonoBehaviour
 
     private void LateUpdate()
     {
-        GameNetcodeStuff.PlayerControllerB? local = GameNetworkManager.Instance?.localPlayerController;
+        PlayerControllerB? local = GameNetworkManager.Instance?.localPlayerController;
         if (local == null || _item == null) return;
         // Inspecting means the local player's grab animation holds this item at the local item
         // holder, before the normal held flags apply.
         bool inspecting = local.isGrabbingObjectAnimation && local.localItemHolder != null &&
             _item.parentObject == local.localItemHolder;
-        GameNetcodeStuff.PlayerControllerB? owner = inspecting ? local : _item.playerHeldBy;
+        PlayerControllerB? owner = inspecting ? local : _item.playerHeldBy;
         // A dead owner, a pocketed item, or an item not in hand drops the owner and any coil
         // target.
         if (owner == null || owner.isPlayerDead || _item.isPocketed ||
@@ -214,7 +218,7 @@ internal sealed class BatteryGrip : MonoBehaviour
         {
             _owner = owner;
             _spec = _item.Spec;
-            _pickedUp = UnityEngine.Time.time;
+            _pickedUp = Time.time;
             // First person uses the arms rig and third person the body model's spine, so arm
             // lookup is redone each time the owner changes.
             Transform? rig = firstPerson ? owner.playerModelArmsMetarig :
@@ -224,21 +228,21 @@ internal sealed class BatteryGrip : MonoBehaviour
             Plugin.Debug($"Battery grip: firstPerson={firstPerson}, left={_left is not null}, right={_right is not null}.");
         }
 
-        TheDrill.Networking.DrillNetworkHandler? net = TheDrill.Networking.DrillNetworkHandler.Instance;
+        DrillNetworkHandler? net = DrillNetworkHandler.Instance;
         // reaching is seconds since contact plus 0.85. For example, 0.5 s before contact gives
         // 0.35, and contact itself gives 0.85.
-        float reaching = net != null ? (float)(net.ServerNow - _contact) + TheDrill.Effects.ChargeMotion.ContactSeconds : 0f;
+        float reaching = net != null ? (float)(net.ServerNow - _contact) + ChargeMotion.ContactSeconds : 0f;
         // The reach target is dropped once reaching passes 1.4, which is 0.55 s after contact, or
         // at once without a network handler.
-        if (_coil != null && _release < 0 && (net == null || reaching > TheDrill.Effects.ChargeMotion.ContactSeconds + 0.55f)) _coil = null;
-        if (_coil != null && _release >= 0 && UnityEngine.Time.time - _release >= TheDrill.Effects.ChargeMotion.ReturnSeconds) _coil = null;
+        if (_coil != null && _release < 0 && (net == null || reaching > ChargeMotion.ContactSeconds + 0.55f)) _coil = null;
+        if (_coil != null && _release >= 0 && Time.time - _release >= ChargeMotion.ReturnSeconds) _coil = null;
         // Before contact, the local player is slid across the ground toward the stance node at up
         // to 3.8 m/s. Offsets under 2 cm (0.0004 squared) are ignored.
-        if (firstPerson && _coil != null && _stance != null && _release < 0 && reaching < TheDrill.Effects.ChargeMotion.ContactSeconds && owner.thisController != null && owner.thisController.enabled)
+        if (firstPerson && _coil != null && _stance != null && _release < 0 && reaching < ChargeMotion.ContactSeconds && owner.thisController != null && owner.thisController.enabled)
         {
             Vector3 delta = Vector3.ProjectOnPlane(_stance.position - owner.transform.position, Vector3.up);
             if (delta.sqrMagnitude > 0.0004f)
-                owner.thisController.Move(Vector3.ClampMagnitude(delta, 3.8f * UnityEngine.Time.deltaTime));
+                owner.thisController.Move(Vector3.ClampMagnitude(delta, 3.8f * Time.deltaTime));
         }
 
         Vector3 position = transform.position;
@@ -250,7 +254,7 @@ internal sealed class BatteryGrip : MonoBehaviour
             // spec's, and they carry over to the camera-relative pose.
             Vector3 positionDelta = _item.itemProperties.positionOffset - _spec.PositionOffset;
             Vector3 rotationDelta = _item.itemProperties.rotationOffset - _spec.RotationOffset;
-            float seat = TheDrill.Effects.ChargeMotion.Ease((UnityEngine.Time.time - _pickedUp) / 0.24f);
+            float seat = ChargeMotion.Ease((Time.time - _pickedUp) / 0.24f);
             // Height is -0.32 - 0.19 * (1 - seat): -0.51 at seat 0 and -0.32 at seat 1.
             Vector3 carry = new(0f, -0.32f - 0.19f * (1 - seat), 0.68f);
             carry += positionDelta;
@@ -275,7 +279,7 @@ internal sealed class BatteryGrip : MonoBehaviour
             // at the coil.
             Vector3 seat = (_release < 0 ? _coil.position : owner.transform.position + _releaseOrigin) -
                 pack * new Vector3(0f, -0.073f, 0f);
-            float blend = _release < 0 ? TheDrill.Effects.ChargeMotion.Reach(reaching) : TheDrill.Effects.ChargeMotion.Release(UnityEngine.Time.time - _release);
+            float blend = _release < 0 ? ChargeMotion.Reach(reaching) : ChargeMotion.Release(Time.time - _release);
             position = Vector3.Lerp(position, seat, blend);
             rotation = Quaternion.Slerp(rotation, pack, blend);
         }
@@ -316,7 +320,7 @@ internal sealed class BatteryGrip : MonoBehaviour
 
         internal static Arm? Find(Transform? rig, string side)
         {
-            Transform? hand = rig != null ? TheDrill.Drill.DrillSceneBinder.FindDeep(rig, "hand." + side) : null;
+            Transform? hand = rig != null ? DrillSceneBinder.FindDeep(rig, "hand." + side) : null;
             // Only a hand nested as arm.X_upper > arm.X_lower > hand.X is accepted; any other
             // hierarchy returns null.
             if (hand == null || hand.parent == null || hand.parent.parent == null ||

@@ -7,7 +7,9 @@ using System.Collections;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using TheDrill.Drill;
+using TheDrill.Effects;
 using TheDrill.Items;
+using TheDrill.Patches;
 using LethalLib.Modules;
 using Unity.Collections;
 using UnityEngine;
@@ -31,7 +33,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     public readonly NetworkVariable<bool> ChargerInUse = new(false);
     public readonly NetworkVariable<double> ChargerHotUntil = new(0);
     public readonly NetworkVariable<int> ChipProgress = new(0);
-    internal TheDrill.Items.ChipOrder ChipState { get => (TheDrill.Items.ChipOrder)ChipProgress.Value; set => ChipProgress.Value = (int)value; }
+    internal ChipOrder ChipState { get => (ChipOrder)ChipProgress.Value; set => ChipProgress.Value = (int)value; }
     internal int BatteryQuota;
     internal ItemDropship? ChipFlight;
     private bool _chipSlotReserved;
@@ -39,9 +41,9 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     // AcceptedItems is a comma-separated string per slot; parsing it on every read allocated on
     // every gate tick, interact scan and prompt refresh. The string only changes when the
     // networked rules variable changes, so the parse happens once per change.
-    private readonly ItemRules[] _rules = new ItemRules[TheDrill.Drill.DrillSlotDefinitions.Count];
+    private readonly ItemRules[] _rules = new ItemRules[DrillSlotDefinitions.Count];
 
-    private readonly bool[] _required = new bool[TheDrill.Drill.DrillSlotDefinitions.Count];
+    private readonly bool[] _required = new bool[DrillSlotDefinitions.Count];
     private string? _parsedRulesSource;
     private double _wallTipShownFor = -1;
     private const float WallTipLead = 3f;
@@ -50,9 +52,9 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     {
         int hash = ItemLookup.Hash(item);
 
-        for (int i = 0; i < TheDrill.Drill.DrillSlotDefinitions.Count; i++)
+        for (int i = 0; i < DrillSlotDefinitions.Count; i++)
         {
-            if (GetSlotItemHash((TheDrill.Drill.DrillSlotId)i) == hash)
+            if (GetSlotItemHash((DrillSlotId)i) == hash)
             {
                 return true;
             }
@@ -116,7 +118,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
             : AcquisitionRules.Reject(ChipState, terminal.groupCredits, terminal.numberOfItemsInDropship, terminal.vehicleInDropship);
         if (reject == null)
         {
-            ChipState = TheDrill.Items.ChipOrder.Queued;
+            ChipState = ChipOrder.Queued;
             terminal!.groupCredits -= AcquisitionRules.ChipPrice;
             terminal.numberOfItemsInDropship++;
             _chipSlotReserved = true;
@@ -140,7 +142,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     private static IEnumerator ShowReceipt(string message, bool success)
     {
         yield return null;
-        TheDrill.Patches.ChipTerminal.Receipt(message, success);
+        ChipTerminal.Receipt(message, success);
     }
 
     internal void ChipDelivered()
@@ -148,9 +150,9 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         _chipSlotReserved = false;
     }
 
-    internal TheDrill.Items.ChipOrder ServerResetChipOrder()
+    internal ChipOrder ServerResetChipOrder()
     {
-        TheDrill.Items.ChipOrder previous = ChipState;
+        ChipOrder previous = ChipState;
         if (!IsServer)
         {
             return previous;
@@ -158,7 +160,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
 
         // The terminal reserved a dropship slot but the package never flew. Free the slot count,
         // otherwise dropship space leaks on every reset before liftoff.
-        if (previous == TheDrill.Items.ChipOrder.Queued && ChipFlight == null && _chipSlotReserved)
+        if (previous == ChipOrder.Queued && ChipFlight == null && _chipSlotReserved)
         {
             Terminal? terminal = Object.FindObjectOfType<Terminal>();
             if (terminal != null && terminal.numberOfItemsInDropship > 0)
@@ -170,7 +172,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
 
         _chipSlotReserved = false;
         ChipFlight = null;
-        ChipState = TheDrill.Items.ChipOrder.Available;
+        ChipState = ChipOrder.Available;
         DrillRig? r = DrillRig.Current;
         if (r != null)
         {
@@ -184,7 +186,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     internal void ResetCampaign()
     {
         _chipSlotReserved = false;
-        ChipState = TheDrill.Items.ChipOrder.Available;
+        ChipState = ChipOrder.Available;
         ChipFlight = null;
         BatteryQuota = AcquisitionRules.BatteryQuota(0, new System.Random());
     }
@@ -233,17 +235,17 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         {
             SyncedRules.Value = new FixedString4096Bytes(Plugin.Cfg.BuildSyncedRules());
             SyncedTimings.Value = new Vector2(Plugin.Cfg.SpinUpSeconds.Value, Plugin.Cfg.TravelSeconds.Value);
-            while (SlotItems.Count < TheDrill.Drill.DrillSlotDefinitions.Count)
+            while (SlotItems.Count < DrillSlotDefinitions.Count)
             {
                 SlotItems.Add(0);
             }
 
-            while (SlotValues.Count < TheDrill.Drill.DrillSlotDefinitions.Count)
+            while (SlotValues.Count < DrillSlotDefinitions.Count)
             {
                 SlotValues.Add(0);
             }
 
-            while (SlotCharges.Count < TheDrill.Drill.DrillSlotDefinitions.Count)
+            while (SlotCharges.Count < DrillSlotDefinitions.Count)
             {
                 SlotCharges.Add(0);
             }
@@ -289,7 +291,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
 
     private void OnSlotListChanged(NetworkListEvent<int> change)
     {
-        if (change.Type == NetworkListEventType.Value && change.Index < TheDrill.Drill.DrillSlotDefinitions.Count)
+        if (change.Type == NetworkListEventType.Value && change.Index < DrillSlotDefinitions.Count)
         {
             if (change.PreviousValue != 0) SlotEmptied?.Invoke((DrillSlotId)change.Index, change.PreviousValue);
             if (change.Value != 0) SlotFilled?.Invoke((DrillSlotId)change.Index);
@@ -343,7 +345,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
 
     public bool AllRequiredSlotsFilled()
     {
-        foreach (DrillSlotDefinition def in TheDrill.Drill.DrillSlotDefinitions.All)
+        foreach (DrillSlotDefinition def in DrillSlotDefinitions.All)
         {
             if (IsSlotRequired(def.Id) && !IsSlotFilled(def.Id))
             {
@@ -367,7 +369,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         }
 
         _parsedRulesSource = source;
-        foreach (DrillSlotDefinition def in TheDrill.Drill.DrillSlotDefinitions.All)
+        foreach (DrillSlotDefinition def in DrillSlotDefinitions.All)
         {
             _rules[(int)def.Id] = new ItemRules(def.DefaultAcceptedItems);
             _required[(int)def.Id] = def.RequiredToArm;
@@ -393,7 +395,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         DrillSlotId id;
         NetworkObject netObj;
 
-        if (slotIndex < 0 || slotIndex >= TheDrill.Drill.DrillSlotDefinitions.Count)
+        if (slotIndex < 0 || slotIndex >= DrillSlotDefinitions.Count)
         {
             return;
         }
@@ -409,7 +411,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         int charge = held is DrillPartItem part ? part.Charge : 0;
         netObj.Despawn();
         id = (DrillSlotId)slotIndex;
-        DrillSlotDefinition def = TheDrill.Drill.DrillSlotDefinitions.Get(id);
+        DrillSlotDefinition def = DrillSlotDefinitions.Get(id);
         Item item = ItemLookup.Find(itemHash);
 
         bool accepted = item != null && GetRules(id).Matches(item, null)
@@ -435,7 +437,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     {
         DrillSlotId id;
 
-        if (slotIndex < 0 || slotIndex >= TheDrill.Drill.DrillSlotDefinitions.Count)
+        if (slotIndex < 0 || slotIndex >= DrillSlotDefinitions.Count)
         {
             return;
         }
@@ -446,7 +448,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
             return;
         }
 
-        if (!TheDrill.Drill.DrillSlotDefinitions.Get(id).Removable)
+        if (!DrillSlotDefinitions.Get(id).Removable)
         {
             return;
         }
@@ -560,7 +562,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
             return;
         }
 
-        contactAt = ServerNow + TheDrill.Effects.ChargeMotion.ContactSeconds;
+        contactAt = ServerNow + ChargeMotion.ContactSeconds;
         ChargerInUse.Value = true;
         BatteryReachClientRpc(batteryRef, contactAt);
         StartCoroutine(ServerReach(battery, player, station, contactAt));
@@ -603,7 +605,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         }
 
         Plugin.Debug("High-Voltage Battery at coil. Starting overload.");
-        ChargerHotUntil.Value = ServerNow + TheDrill.Effects.ChargerOverload.SequenceSeconds +
+        ChargerHotUntil.Value = ServerNow + ChargerOverload.SequenceSeconds +
             Mathf.Max(0, Plugin.Cfg.ChargerCooldownSeconds.Value);
         BatteryOverloadClientRpc(battery.NetworkObject, (int)player.playerClientId, Plugin.Cfg.ChargerOverloadDamage.Value);
         StartCoroutine(ServerFinishCharge(battery));
@@ -617,7 +619,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
 
     private IEnumerator ServerFinishCharge(DrillPartItem battery)
     {
-        yield return new WaitForSeconds(TheDrill.Effects.ChargerOverload.ChargeCompleteAt);
+        yield return new WaitForSeconds(ChargerOverload.ChargeCompleteAt);
         if (battery != null && battery.IsSpawned)
         {
             battery.ServerSetCharge(100);
@@ -647,7 +649,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
             netObj.GetComponent<BatteryGrip>()?.Recoil();
         }
 
-        TheDrill.Effects.ChargerOverload.Play(netObj != null ? netObj.GetComponent<DrillPartItem>() : null,
+        ChargerOverload.Play(netObj != null ? netObj.GetComponent<DrillPartItem>() : null,
             playerId, damage);
     }
 
@@ -863,7 +865,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
 
         List<Item> all = StartOfRound.Instance.allItemsList.itemsList;
 
-        foreach (DrillSlotDefinition def in TheDrill.Drill.DrillSlotDefinitions.All)
+        foreach (DrillSlotDefinition def in DrillSlotDefinitions.All)
         {
             if (IsSlotFilled(def.Id))
             {

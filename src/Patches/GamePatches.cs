@@ -15,6 +15,7 @@ using TheDrill.Items;
 using TheDrill.Networking;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace TheDrill.Patches;
 
@@ -102,9 +103,9 @@ internal static class GamePatches
 
 	// A press handled by the charger input skips the vanilla interaction.
 	[HarmonyPrefix, HarmonyPatch(typeof(PlayerControllerB), "Interact_performed")]
-	private static bool Player_Interact(PlayerControllerB __instance, UnityEngine.InputSystem.InputAction.CallbackContext __0)
+	private static bool Player_Interact(PlayerControllerB __instance, InputAction.CallbackContext __0)
 	{
-		UnityEngine.InputSystem.InputAction.CallbackContext ctx = __0;
+		InputAction.CallbackContext ctx = __0;
 		// Vanilla still runs for callback phases other than performed, and for presses that
 		// ChargerInput does not handle; returning false skips the original.
 		return !ctx.performed || !ChargerInput.HandlePress(__instance);
