@@ -392,16 +392,13 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void InsertItemServerRpc(int slotIndex, NetworkObjectReference heldRef, int playerId, Vector3 refundPosition, ServerRpcParams rpc = default)
     {
-        DrillSlotId id;
-        NetworkObject netObj;
-
         if (slotIndex < 0 || slotIndex >= DrillSlotDefinitions.Count)
         {
             return;
         }
 
         // Only a spawned item in no one's hand goes in, with its own value and charge.
-        if (!IsRequester(playerId, rpc) || !heldRef.TryGet(out netObj) || netObj.GetComponent<GrabbableObject>() is not { } held || held.isHeld)
+        if (!IsRequester(playerId, rpc) || !heldRef.TryGet(out NetworkObject netObj) || netObj.GetComponent<GrabbableObject>() is not { } held || held.isHeld)
         {
             return;
         }
@@ -410,7 +407,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
         int scrapValue = held.scrapValue;
         int charge = held is DrillPartItem part ? part.Charge : 0;
         netObj.Despawn();
-        id = (DrillSlotId)slotIndex;
+        DrillSlotId id = (DrillSlotId)slotIndex;
         DrillSlotDefinition def = DrillSlotDefinitions.Get(id);
         Item item = ItemLookup.Find(itemHash);
 
@@ -435,14 +432,12 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void RemoveItemServerRpc(int slotIndex, int playerId, Vector3 spawnPosition, ServerRpcParams rpc = default)
     {
-        DrillSlotId id;
-
         if (slotIndex < 0 || slotIndex >= DrillSlotDefinitions.Count)
         {
             return;
         }
 
-        id = (DrillSlotId)slotIndex;
+        DrillSlotId id = (DrillSlotId)slotIndex;
         if (!IsSlotFilled(id) || Phase >= DrillPhase.SpinningUp || !IsRequester(playerId, rpc))
         {
             return;
@@ -525,24 +520,18 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void ChargeBatteryServerRpc(NetworkObjectReference batteryRef, int playerId, ServerRpcParams rpc = default)
     {
-        NetworkObject netObj;
-        DrillPartItem battery;
-        ItemCharger station;
-        PlayerControllerB player;
-        double contactAt;
-
         if (ChargerHot || ChargerInUse.Value)
         {
             return;
         }
 
-        if (!IsRequester(playerId, rpc) || !batteryRef.TryGet(out netObj))
+        if (!IsRequester(playerId, rpc) || !batteryRef.TryGet(out NetworkObject netObj))
         {
             Plugin.Debug($"Charger rejected player {playerId}: sender or battery could not be resolved.");
             return;
         }
 
-        battery = netObj.GetComponent<DrillPartItem>();
+        DrillPartItem battery = netObj.GetComponent<DrillPartItem>();
         if (battery == null || !battery.HasBattery || battery.Charge >= 100 ||
             StartOfRound.Instance.allPlayerScripts[playerId].currentlyHeldObjectServer != battery)
         {
@@ -550,19 +539,19 @@ public partial class DrillNetworkHandler : NetworkBehaviour
             return;
         }
 
-        station = Object.FindObjectOfType<ItemCharger>();
+        ItemCharger station = Object.FindObjectOfType<ItemCharger>();
         if (station == null)
         {
             return;
         }
 
-        player = StartOfRound.Instance.allPlayerScripts[playerId];
+        PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[playerId];
         if (Vector3.Distance(player.transform.position, station.transform.position) > player.grabDistance + 2f)
         {
             return;
         }
 
-        contactAt = ServerNow + ChargeMotion.ContactSeconds;
+        double contactAt = ServerNow + ChargeMotion.ContactSeconds;
         ChargerInUse.Value = true;
         BatteryReachClientRpc(batteryRef, contactAt);
         StartCoroutine(ServerReach(battery, player, station, contactAt));
@@ -571,9 +560,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     [ClientRpc]
     private void BatteryReachClientRpc(NetworkObjectReference batteryRef, double contactAt)
     {
-        NetworkObject netObj;
-
-        if (batteryRef.TryGet(out netObj))
+        if (batteryRef.TryGet(out NetworkObject netObj))
         {
             netObj.GetComponent<BatteryGrip>()?.BeginReach(Object.FindObjectOfType<ItemCharger>(), contactAt);
         }
@@ -641,9 +628,7 @@ public partial class DrillNetworkHandler : NetworkBehaviour
     [ClientRpc]
     private void BatteryOverloadClientRpc(NetworkObjectReference batteryRef, int playerId, int damage)
     {
-        NetworkObject netObj;
-
-        batteryRef.TryGet(out netObj);
+        batteryRef.TryGet(out NetworkObject netObj);
         if (netObj != null)
         {
             netObj.GetComponent<BatteryGrip>()?.Recoil();
